@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Windows.Foundation;
 using Windows.Devices.Bluetooth.Advertisement;
-using com.evrodex.jbcs.utils;
 using System.IO;
 
 namespace SelriLio

@@ -1,4 +1,3 @@
-using Crypto;
 using System;
 using System.Linq;
 using System.Runtime.InteropServices.WindowsRuntime;

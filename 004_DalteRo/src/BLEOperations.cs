@@ -11,7 +11,7 @@ namespace DalteRo
     /// </summary>
     class BLEOperations
     {
-        BLEWrapper _wrapper = new BLEWrapper(api_key_t.DEFAULT);
+        BLEWrapper _wrapper = new BLEWrapper(api_key_t.API_EVRODEX);
         /// <summary>
         /// Maps command names to handlers; keys are the exact words typed or passed, and info
         /// prints them in this table's order.
