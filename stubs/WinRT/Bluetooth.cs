@@ -42,12 +42,12 @@ namespace Windows.Devices.Bluetooth.Advertisement
 
     /// <summary>
     /// While started, every reader of the readers file advertises once per round, a few rounds a
-    /// second, on a thread-pool thread.
+    /// second, on the watcher's own background thread.
     /// </summary>
     public sealed class BluetoothLEAdvertisementWatcher
     {
         private const int ADVERTISING_INTERVAL = 250;
-        private Timer mTimer;
+        private volatile object mRun;
 
         public BluetoothLEAdvertisementWatcherStatus Status { get; private set; } = BluetoothLEAdvertisementWatcherStatus.Created;
         public event TypedEventHandler<BluetoothLEAdvertisementWatcher, BluetoothLEAdvertisementReceivedEventArgs> Received;
@@ -57,10 +57,11 @@ namespace Windows.Devices.Bluetooth.Advertisement
         {
             lock (this)
             {
-                if (Status != BluetoothLEAdvertisementWatcherStatus.Started)
+                if (mRun == null)
                 {
                     Status = BluetoothLEAdvertisementWatcherStatus.Started;
-                    mTimer = new Timer(advertise, null, 0, ADVERTISING_INTERVAL);
+                    object run = mRun = new object();
+                    new Thread(() => advertise(run)) { IsBackground = true }.Start();
                 }
             }
         }
@@ -69,24 +70,34 @@ namespace Windows.Devices.Bluetooth.Advertisement
         {
             lock (this)
             {
-                mTimer?.Dispose();
-                mTimer = null;
+                mRun = null;
                 Status = BluetoothLEAdvertisementWatcherStatus.Stopped;
+                Monitor.PulseAll(this);
             }
             Stopped?.Invoke(this, new BluetoothLEAdvertisementWatcherStoppedEventArgs());
         }
 
-        private void advertise(object state)
+        /// <summary>One run a Start, until the Stop that ends it.</summary>
+        private void advertise(object run)
         {
-            foreach (SimulatedReader reader in SimulatedReader.LoadAll())
+            while (mRun == run)
             {
-                if (Status != BluetoothLEAdvertisementWatcherStatus.Started)
+                foreach (SimulatedReader reader in SimulatedReader.LoadAll())
                 {
-                    return;
+                    BluetoothLEAdvertisement advertisement = new BluetoothLEAdvertisement { LocalName = reader.Name };
+                    advertisement.ManufacturerData.Add(new BluetoothLEManufacturerData { Data = new byte[] { (byte)(reader.InPairing ? 1 : 0) }.AsBuffer() });
+                    if (mRun == run)
+                    {
+                        Received?.Invoke(this, new BluetoothLEAdvertisementReceivedEventArgs { BluetoothAddress = reader.Address, Advertisement = advertisement });
+                    }
                 }
-                BluetoothLEAdvertisement advertisement = new BluetoothLEAdvertisement { LocalName = reader.Name };
-                advertisement.ManufacturerData.Add(new BluetoothLEManufacturerData { Data = new byte[] { (byte)(reader.InPairing ? 1 : 0) }.AsBuffer() });
-                Received?.Invoke(this, new BluetoothLEAdvertisementReceivedEventArgs { BluetoothAddress = reader.Address, Advertisement = advertisement });
+                lock (this)
+                {
+                    if (mRun == run)
+                    {
+                        Monitor.Wait(this, ADVERTISING_INTERVAL);
+                    }
+                }
             }
         }
     }
