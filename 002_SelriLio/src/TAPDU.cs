@@ -326,7 +326,7 @@ namespace SelriLio
             rx_buff = transmit_cb(tx_buffer_trunc);
 
             Logger.Log("RX Buffer: " + TypeExtensions.ByteArrayToString(rx_buff));
-            bool lrc_ok = check_lrc(tx_buff, buff_len);
+            bool lrc_ok = check_lrc(rx_buff, rx_buff.Length);
 
             Logger.Log("Check LRC: " + lrc_ok.ToString());
 
