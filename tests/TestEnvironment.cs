@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Runtime.CompilerServices;
+using System.Threading;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -24,9 +25,14 @@ namespace Tests
 
         internal static string SettingsFile { get { return Path.Combine(Folder, "evrodex", "ddna", "BTReader.conf"); } }
 
+        /// <summary>
+        /// The tests sleep on thread-pool threads, as do the runner's own waits; more threads
+        /// from the start keep timer callbacks on time.
+        /// </summary>
         [ModuleInitializer]
         internal static void Init()
         {
+            ThreadPool.SetMinThreads(16, 16);
             Folder = Directory.CreateTempSubdirectory("evrodex-tests").FullName;
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Folder);
             Environment.SetEnvironmentVariable("STUB_BLE_READERS", ReadersFile);

@@ -7,6 +7,8 @@ partial class CSCardCard : System.IDisposable
 	/// Card ids come from this shared counter, which starts at 1.
 	/// </summary>
 	protected static uint next_id=1u;
+	public const uint SCARD_PROTOCOL_T0 = 1u;
+	public const uint SCARD_PROTOCOL_T1 = 2u;
 	protected ATR _atr;
 	protected CSCardReader m_parentReader;
 	protected uint m_supportedProtocols;
@@ -44,6 +46,34 @@ partial class CSCardCard : System.IDisposable
     void Cleanup()
     {
         releaseReader();
+    }
+    /// <summary>
+    /// T0 and each TDi announce the interface bytes that follow (bits 5 to 8: TA, TB, TC, TD);
+    /// the low nibble of each TDi names a protocol. An ATR without TD1 offers T=0 alone.
+    /// </summary>
+    protected void calcFromAtr()
+    {
+        byte[] atr = _atr.mAtr;
+        uint protocols = 0u;
+        int i = 1;
+        while (i < atr.Length && (atr[i] & 0x80) != 0)
+        {
+            i = i + 1 + System.Numerics.BitOperations.PopCount((uint)(atr[i] & 0x70));
+            if (i >= atr.Length)
+            {
+                break;
+            }
+            int protocol = atr[i] & 0x0F;
+            if (protocol == 0)
+            {
+                protocols |= SCARD_PROTOCOL_T0;
+            }
+            else if (protocol == 1)
+            {
+                protocols |= SCARD_PROTOCOL_T1;
+            }
+        }
+        m_supportedProtocols = (protocols == 0u) ? SCARD_PROTOCOL_T0 : protocols;
     }
     public virtual CSCardCard dupCard()
     {

@@ -33,6 +33,14 @@ class CSCardContext : System.IDisposable
         s_critSect.Enter();
         next_id = (next_id + 1u);
         this.m_id = next_id;
+        // Each reader paired under api_key_type joins the shared list once.
+        foreach (string name in m_Mgr.ListPairedReaders(api_key_type))
+        {
+            if (!s_readers.Exists(reader => reader.GetId() == name))
+            {
+                s_readers.Add(new BLEReader(name));
+            }
+        }
         s_critSect.Leave();
         this.lastReaderIndex = 0;
         this.m_cancelled = false;

@@ -224,6 +224,22 @@ abstract partial class CSCardReader : System.IDisposable
         System.GC.KeepAlive(this);
         return true;
     }
+    /// <summary>
+    /// The clean-up that Dispose calls: the reader's named mutexes are closed.
+    /// </summary>
+    void sw()
+    {
+        foreach (NamedMutex mutex in new[] { m_transactionNamedMutex, m_hidReaderNamedMutex, m_readerNamedMutex })
+        {
+            if (mutex != null)
+            {
+                mutex.Dispose();
+            }
+        }
+        m_transactionNamedMutex = null;
+        m_hidReaderNamedMutex = null;
+        m_readerNamedMutex = null;
+    }
     public static System.UInt64 get_elapsed_time()
     {
         return Module1.GetTickCount();
