@@ -229,13 +229,9 @@ abstract partial class CSCardReader : System.IDisposable
     /// </summary>
     void sw()
     {
-        foreach (NamedMutex mutex in new[] { m_transactionNamedMutex, m_hidReaderNamedMutex, m_readerNamedMutex })
-        {
-            if (mutex != null)
-            {
-                mutex.Dispose();
-            }
-        }
+        m_transactionNamedMutex?.Dispose();
+        m_hidReaderNamedMutex?.Dispose();
+        m_readerNamedMutex?.Dispose();
         m_transactionNamedMutex = null;
         m_hidReaderNamedMutex = null;
         m_readerNamedMutex = null;

@@ -165,7 +165,6 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
 
     public sealed class GattCharacteristicsResult
     {
-        public GattCommunicationStatus Status { get; internal set; }
         public IReadOnlyList<GattCharacteristic> Characteristics { get; internal set; }
     }
 
@@ -205,7 +204,7 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
             {
                 characteristics.Add(mRx);
             }
-            return Task.FromResult(new GattCharacteristicsResult { Status = GattCommunicationStatus.Success, Characteristics = characteristics });
+            return Task.FromResult(new GattCharacteristicsResult { Characteristics = characteristics });
         }
     }
 
