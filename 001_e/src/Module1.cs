@@ -7,9 +7,10 @@ using System.Runtime.InteropServices;
 static unsafe class Module1
 {
     /// <summary>
-    /// sizeof(pthread_mutex_t) in glibc on 64-bit Linux.
+    /// sizeof(pthread_mutex_t) in glibc on the machine this runs on: 48 on 64-bit Arm, 40 on x86-64.
     /// </summary>
-    private const ulong PTHREAD_MUTEX_SIZE = 40;
+    private static readonly ulong PTHREAD_MUTEX_SIZE =
+        RuntimeInformation.ProcessArchitecture == Architecture.Arm64 ? 48UL : 40UL;
 
     [DllImport("libc")]
     public static extern void* malloc(ulong size);
