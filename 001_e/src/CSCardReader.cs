@@ -68,12 +68,17 @@ class RAIICriticalSection : System.IDisposable
     static CCriticalSection cs;
 
     static bool created=false;
+    static readonly object creating = new object();
     public RAIICriticalSection()
     {
-        if (!created)
+        // The first constructors may run on several threads at once; only one creates the section.
+        lock (creating)
         {
-            cs = new CCriticalSection();
-            created = true;
+            if (!created)
+            {
+                cs = new CCriticalSection();
+                created = true;
+            }
         }
         cs.Enter();
     }
