@@ -49,7 +49,7 @@ namespace DalteRo
 
         /// <summary>
         /// Only argument counts of 1, 2 and 4 are accepted; any other count, or four arguments not
-        /// starting with pair, returns 1.
+        /// starting with pair or with a timeout that is not a number, returns 1.
         /// </summary>
         public int execute_batch(string[] arguments)
         {
@@ -59,11 +59,11 @@ namespace DalteRo
             }
             if (arguments.Length == 2)
             {
-                // list_scan is reachable only here, taking a wait in seconds; int.Parse throws on
-                // non-numeric input instead of returning a code.
+                // list_scan is reachable only here, taking a wait in seconds; a wait that is not a
+                // number returns 1.
                 if(arguments[0]== "list_scan")
                 {
-                    return list_scan_batch(int.Parse(arguments[1]));
+                    return int.TryParse(arguments[1], out int wait_sec) ? list_scan_batch(wait_sec) : 1;
                 }
                 if (arguments[0] == "list_paired")
                 {
@@ -71,9 +71,9 @@ namespace DalteRo
                 }
                 return execute(arguments[0], arguments[1]);
             }
-            if(arguments.Length==4 && arguments[0]=="pair")
+            if(arguments.Length==4 && arguments[0]=="pair" && int.TryParse(arguments[3], out int timeout))
             {
-                return pair_batch(arguments[1], arguments[2], int.Parse(arguments[3]));
+                return pair_batch(arguments[1], arguments[2], timeout);
             }
             return 1;
         }
@@ -95,15 +95,15 @@ namespace DalteRo
                 return err;
             }
             bool waiting = false;
-            // Polls once a second; timeout counts whole seconds, so a timeout of 1 gives up after
-            // one sleep without checking the device.
+            // Polls once a second; timeout counts whole seconds, and the device is checked on the
+            // last poll too, so a timeout of 1 gives up after one sleep and one check.
             while (!waiting)
             {
                 System.Threading.Thread.Sleep(1000);
                 timeout--;
                 // Equality test means a timeout of zero or below never reaches 0 here, so the loop
                 // runs until the device appears.
-                if(timeout==0)
+                if(timeout==0 && !_wrapper.isDeviceInPairing(device))
                 {
                     return 3;
                 }
