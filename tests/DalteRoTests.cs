@@ -106,7 +106,9 @@ namespace Tests
             Thread.Sleep(1000);
             Assert.Equal(2, Run(ops, "pair", "Gamma"));
             Assert.Equal(2, Run(ops, "pair", "Beta"));
+            Assert.Equal(2, Run(ops, "pair", "Nobody"));
             Run(ops, "stop_scan");
+            Assert.Equal(2, Run(ops, "pair", "Alpha"));
             Assert.Equal("KO: 3\n#\n", RunMain("", "pair", "Gamma", "0", "2"));
             Assert.Empty(File.ReadAllText(TestEnvironment.SettingsFile));
         }

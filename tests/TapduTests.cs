@@ -49,15 +49,39 @@ namespace Tests
         }
 
         [Fact]
-        public void A_reply_with_a_bad_lrc_is_answered_with_an_r_block_error()
+        public void A_reply_with_a_bad_lrc_or_short_of_its_length_is_answered_with_an_r_block_error()
         {
             byte[] corrupt = Block(0x00, 0x90, 0x00);
             corrupt[3] ^= 0xff;
-            List<byte[]> sent = Send(new byte[] { 0, 0xb0, 0, 0 }, out byte[] response,
-                corrupt,
+            byte[] wtxWithoutItsByte = { 0x00, 0xc3, 0x01, 0xc2 };
+            foreach (byte[] bad in new[] { corrupt, new byte[0], wtxWithoutItsByte })
+            {
+                List<byte[]> sent = Send(new byte[] { 0, 0xb0, 0, 0 }, out byte[] response,
+                    bad,
+                    Block(0x00, 0x90, 0x00));
+
+                Assert.Equal(Block(0x82), sent[1]);
+                Assert.Equal(new byte[] { 0x90, 0x00 }, response);
+            }
+        }
+
+        [Fact]
+        public void After_a_resynch_the_whole_chained_apdu_is_sent_again()
+        {
+            byte[] apdu = Bytes(150, 0);
+            byte[] corrupt = Block(0x00, 0x90, 0x00);
+            corrupt[3] ^= 0xff;
+            List<byte[]> sent = Send(apdu, out byte[] response,
+                Block(0x90),
+                Block(0xc3, 0x01),
+                corrupt, corrupt, corrupt,
+                Block(0xe0),
+                Block(0x90),
                 Block(0x00, 0x90, 0x00));
 
-            Assert.Equal(Block(0x82), sent[1]);
+            Assert.Equal(Block(0xc0), sent[5]);
+            Assert.Equal(Block(0x20, apdu.Take(92).ToArray()), sent[6]);
+            Assert.Equal(Block(0x40, apdu.Skip(92).ToArray()), sent[7]);
             Assert.Equal(new byte[] { 0x90, 0x00 }, response);
         }
 

@@ -63,6 +63,12 @@ namespace SelriLio
             // Clearing first means the scanned list shows only devices seen since this start.
             _items.Clear();
 
+            // A second start before stopScanner keeps the handlers already attached, so
+            // stopScanner removes them all.
+            if (isScannerStarted())
+            {
+                return;
+            }
             _watcher.onInRange += deviceIsInRange;
             _watcher.onOutOfRange += deviceIsOutRange;
             _watcher.start();
@@ -117,10 +123,10 @@ namespace SelriLio
 
         public BLEOpRetTypes pairDevice(string device)
         {
-            // An unscanned name makes the indexer throw KeyNotFoundException, and a null
-            // out-of-range entry reaches BTConfigManager; success also requires the name to appear
-            // in the reloaded list for this key type.
-            if (_mgr.pairDevice(_items[device], _api_key))
+            // A name not scanned, or out of range, is a pairing error; success also requires the
+            // name to appear in the reloaded list for this key type.
+            BTReaderInfo info;
+            if (_items.TryGetValue(device, out info) && info != null && _mgr.pairDevice(info, _api_key))
             {
                 Logger.Log(String.Format("successfully paired device: {0}", device));
                 // Pairing leaves the reader connected and authenticated, so it is disconnected
@@ -164,8 +170,10 @@ namespace SelriLio
         public BLEOpRetTypes set_api_key(string api_key)
         {
             int api_id;
-            // A non-numeric string parses to 0 and therefore selects the Evrodex key.
-            Int32.TryParse(api_key, out api_id);
+            if (!Int32.TryParse(api_key, out api_id))
+            {
+                return BLEOpRetTypes.WRONG_API_KEY;
+            }
             if(api_id == 1)
             {
                 _api_key = api_key_t.API_RENRERIA;

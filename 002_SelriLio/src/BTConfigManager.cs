@@ -301,6 +301,8 @@ namespace SelriLio
 
                     ConfiguredDevices devices = GetConfiguredDevices();
                     ConfiguredDevice confDev = new ConfiguredDevice(device.name, device.macAddress, mAtr.ToRawString(), pairing, api_authorization_key);
+                    // The card is off again, so isPowerON must say so.
+                    mAtr = null;
                     // Add replaces pairing data for an existing name, but keeps that entry's old
                     // MAC, ATR and key type.
                     devices.Add(confDev);

@@ -32,11 +32,14 @@ namespace SelriLio
                 status = await mTXChar.WriteClientCharacteristicConfigurationDescriptorAsync(cccdValue);
             }).Wait();
 
-            // Replies are only received if notifications were enabled; on failure no handler is
-            // attached and any later waiting write times out.
+            // Replies are only received if notifications were enabled; a failure is reported here.
             if (status == GattCommunicationStatus.Success)
             {
                 mTXChar.ValueChanged += TxCharValueChanged;
+            }
+            else
+            {
+                throw new System.IO.IOException($"Notification setup error {status}");
             }
         }
 
@@ -85,11 +88,10 @@ namespace SelriLio
 
             // A reply that lands after the wait times out still sets mLastTxCharValue, so a late
             // reply avoids this exception; only a null value means no reply arrived.
-            if ((waitResponse) && (mLastTxCharValue == null))
+            if (((waitResponse) && (mLastTxCharValue == null)) || (result != null && result.Status != GattCommunicationStatus.Success))
             {
-                // A failed write and a missed reply both leave the value null; a non-success
-                // status is reported first as a protocol error, otherwise the cause is taken to be
-                // the timeout.
+                // A failed write, with or without waitResponse, is reported as a protocol error;
+                // otherwise the missing reply is taken to be a timeout.
                 if (result != null && result.Status != GattCommunicationStatus.Success)
                 {
                     Logger.Log($"Protocol Error {result.ProtocolError}");
@@ -100,8 +102,8 @@ namespace SelriLio
                 throw new System.IO.IOException($"timeout error");
             }
 
-            // Without waitResponse this returns whatever reply was stored last, which may be null
-            // or belong to an earlier command.
+            // Without waitResponse a successful write returns whatever reply was stored last, which
+            // may be null or belong to an earlier command.
             return mLastTxCharValue;
         }
 

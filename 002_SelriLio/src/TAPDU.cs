@@ -265,6 +265,7 @@ namespace SelriLio
         //TAPDU fields
         private int remaining_bytes;
         private int apdu_p;
+        private int apdu_length;
         byte[] tx_buff;
         byte[] rx_buff;
         byte[] rx_response;
@@ -326,7 +327,9 @@ namespace SelriLio
             rx_buff = transmit_cb(tx_buffer_trunc);
 
             Logger.Log("RX Buffer: " + TypeExtensions.ByteArrayToString(rx_buff));
-            bool lrc_ok = check_lrc(rx_buff, rx_buff.Length);
+            // A frame shorter than its prologue and LRC, or not as long as its LEN says, is refused
+            // like a bad LRC.
+            bool lrc_ok = rx_buff.Length >= PROLOGUE_LEN + LRC_LEN && rx_buff.Length == BufferLen(rx_buff) && check_lrc(rx_buff, rx_buff.Length);
 
             Logger.Log("Check LRC: " + lrc_ok.ToString());
 
@@ -402,6 +405,7 @@ namespace SelriLio
 
             // Initial values
             remaining_bytes = apdu.Length;
+            apdu_length = apdu.Length;
             apdu_p = 0;
             response_length = 0;
 
@@ -674,13 +678,15 @@ namespace SelriLio
                     {
                         tx_sequence = inc_sequence(tx_sequence);
                         apdu_p += ifs;
-                        remaining_bytes -= ifs;
+                        if (remaining_bytes > ifs) { remaining_bytes -= ifs; }
+                        else { remaining_bytes = 0; }
 
                         Logger.Log("New APDU pointer: " + apdu_p);
                         Logger.Log("Remaining bytes to receive: " + remaining_bytes);
                     }
 
-                    state = tapdu_send_state_t.SEND_I;
+                    // With the last block acknowledged, an R block asks for the card's answer
+                    state = remaining_bytes > 0 ? tapdu_send_state_t.SEND_I : tapdu_send_state_t.SEND_R_ACK;
                     retry = true;
 
                     break;
@@ -828,6 +834,9 @@ namespace SelriLio
                 tx_sequence = 0;
                 rx_sequence = 0;
                 response_length = 0;
+                // The whole APDU is sent again from its first byte
+                apdu_p = 0;
+                remaining_bytes = apdu_length;
 
                 state = tapdu_send_state_t.SEND_I;
                 retry = true;
