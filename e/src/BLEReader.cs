@@ -113,7 +113,7 @@ partial class BLEReader : CSCardReader
             // finally makes base disposal run even if the subclass cleanup throws.
             try
             {
-                sx();
+                Cleanup();
             }
             finally
             {

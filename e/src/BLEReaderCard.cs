@@ -229,7 +229,7 @@ partial class BLEReader
     /// <summary>
     /// The clean-up that Dispose calls: a started reader is shut down.
     /// </summary>
-    private void sx()
+    private void Cleanup()
     {
         stopTimer();
         if (m_startedUp)

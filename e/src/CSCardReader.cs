@@ -232,7 +232,7 @@ abstract partial class CSCardReader : System.IDisposable
     /// <summary>
     /// The clean-up that Dispose calls: the reader's named mutexes are closed.
     /// </summary>
-    void sw()
+    void Cleanup()
     {
         m_transactionNamedMutex?.Dispose();
         m_hidReaderNamedMutex?.Dispose();
@@ -249,7 +249,7 @@ abstract partial class CSCardReader : System.IDisposable
     {
         if (disposing)
         {
-            sw();
+            Cleanup();
         }
     }
     public void Dispose()

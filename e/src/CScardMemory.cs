@@ -1,7 +1,7 @@
 using System;
 
 /// <summary>
-/// Takes ownership of pvMem and releases it through Module1.sr on Dispose. hContext is 0 when the
+/// Takes ownership of pvMem and releases it through Module1.free on Dispose. hContext is 0 when the
 /// two-argument constructor is used.
 /// </summary>
 class CScardMemory : System.IDisposable
@@ -23,7 +23,7 @@ class CScardMemory : System.IDisposable
     }
     unsafe void Cleanup()
     {
-        Module1.sr(m_pvMem);
+        Module1.free(m_pvMem);
         // Pointer and length are reset after release.
         m_pvMem = null;
         m_memLen = 0UL;

@@ -44,14 +44,6 @@ static unsafe class Module1
     }
 
     /// <summary>
-    /// Releases a block that a CScardMemory owns.
-    /// </summary>
-    public static void sr(void* mem)
-    {
-        free(mem);
-    }
-
-    /// <summary>
     /// A NUL-terminated UTF-8 copy of s in native memory, which free releases.
     /// </summary>
     public static sbyte* StringToCharPtr(string s)
