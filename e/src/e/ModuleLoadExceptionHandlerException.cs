@@ -39,11 +39,7 @@ namespace e
         /// </summary>
         protected ModuleLoadExceptionHandlerException(SerializationInfo info, StreamingContext context) : base(info, context)
         {
-            string key;
-            Type exceptionType = typeof(System.Exception);
-            key = "NestedException"; ;
-            NestedException = (System.Exception)info.GetValue(key, exceptionType);
-            GC.KeepAlive(this);
+            NestedException = (System.Exception)info.GetValue("NestedException", typeof(System.Exception));
         }
 
         public ModuleLoadExceptionHandlerException(string message, Exception innerException, Exception nestedException) : base(message, innerException)
@@ -55,7 +51,7 @@ namespace e
         {
             string nestedText;
             string innerText;
-            // Missing parts become empty strings, so the format never receives null.
+            // Missing parts become empty strings.
             if ((this.InnerException != null))
             {
                 innerText = this.InnerException.ToString();
@@ -72,40 +68,7 @@ namespace e
             {
                 nestedText = String.Empty;
             }
-            object[] args = new object[4];
-            string nestedArg, innerArg, messageArg;
-            Type type = this.GetType();
-            args[0] = type;
-            if ((this.Message != null))
-            {
-                messageArg = this.Message;
-            }
-            else
-            {
-                messageArg = String.Empty;
-            }
-            args[1] = messageArg;
-            if ((innerText != null))
-            {
-                innerArg = innerText;
-            }
-            else
-            {
-                innerArg = String.Empty;
-            }
-            args[2] = innerArg;
-            if ((nestedText != null))
-            {
-                nestedArg = nestedText;
-            }
-            else
-            {
-                nestedArg = String.Empty;
-            }
-            args[3] = nestedArg;
-            string result = string.Format(formatString, args);
-            GC.KeepAlive(this);
-            return result;
+            return string.Format(formatString, this.GetType(), this.Message, innerText, nestedText);
         }
 
         /// <summary>
@@ -116,11 +79,7 @@ namespace e
         public override void GetObjectData(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context)
         {
             base.GetObjectData(info, context);
-            System.Exception nested;
-            Type exceptionType = typeof(System.Exception);
-            nested = this.NestedException;
-            info.AddValue("NestedException", nested, exceptionType);
-            GC.KeepAlive(this);
+            info.AddValue("NestedException", this.NestedException, typeof(System.Exception));
         }
     }
 }
