@@ -22,7 +22,7 @@ partial class BLEReader : CSCardReader
 
     protected int autoDisconnectTimeout;
 
-    protected System.ValueType mLastActivityOnCard;
+    protected DateTime? mLastActivityOnCard;
     protected System.Threading.Timer mTimer;
 
 
@@ -33,17 +33,13 @@ partial class BLEReader : CSCardReader
     {
         if (this.mTimer != null)
         {
-            DateTime now = DateTime.Now;
-            mLastActivityOnCard = now;
+            mLastActivityOnCard = DateTime.Now;
         }
-        System.GC.KeepAlive(this);
     }
 
     public override bool isValidHandle()
     {
-        bool connected = m_btReader.isConnected();
-        System.GC.KeepAlive(this);
-        return connected;
+        return m_btReader.isConnected();
     }
 
     public override bool startup()
@@ -68,7 +64,7 @@ partial class BLEReader : CSCardReader
     public override bool shutdown()
     {
         stopTimer();
-        // A null value in the boxed field means no activity is recorded.
+        // A null value means no activity is recorded.
         mLastActivityOnCard = null;
         if (m_btReader.isConnected())
         {

@@ -90,7 +90,7 @@ partial class BLEReader
     {
         lock (this)
         {
-            System.ValueType last = mLastActivityOnCard;
+            DateTime? last = mLastActivityOnCard;
             if (mTimer != null && last != null && (DateTime.Now - (DateTime)last).TotalMilliseconds >= autoDisconnectTimeout)
             {
                 stopTimer();

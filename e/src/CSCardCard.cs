@@ -39,8 +39,7 @@ partial class CSCardCard : System.IDisposable
         next_id = (next_id + 1u);
         this._atr = atr;
         // An empty ATR marks the card as direct. atr and atr.mAtr must not be null.
-        var emptyAtr = ((atr.mAtr.Length == 0) ? 1 : 0);
-        direct = emptyAtr != 0;
+        direct = atr.mAtr.Length == 0;
         calcFromAtr();
     }
     void Cleanup()
@@ -143,8 +142,7 @@ partial class CSCardCard : System.IDisposable
 		    m_readerAcquired = false;
 		    m_parentReader.endTransaction();
 	    }
-	    System.GC.KeepAlive(this);
-	    return (m_readerAcquired==false ? 1 : 0)!=0;
+	    return m_readerAcquired==false;
     }
 
     public virtual bool isReaderAcquired()
@@ -159,7 +157,7 @@ partial class CSCardCard : System.IDisposable
 
     public virtual void invalidate()
     {
-        this.m_valid = false; ;
+        this.m_valid = false;
     }
     protected virtual void Dispose(bool disposing)
     {
@@ -173,6 +171,5 @@ partial class CSCardCard : System.IDisposable
     {
         Dispose(true);
         System.GC.SuppressFinalize(this);
-        System.GC.KeepAlive(this);
     }
 }

@@ -61,7 +61,7 @@ class CSCardContext : System.IDisposable
             do
             {
                 // Count is re-read on each pass, and null entries are skipped.
-                CScardMemory memory = m_memory.ToArray()[index];
+                CScardMemory memory = m_memory[index];
                 if (memory != null)
                 {
                     memory.Dispose();
@@ -71,17 +71,14 @@ class CSCardContext : System.IDisposable
         }
         // After this the context owns no memory blocks.
         m_memory.Clear();
-        System.GC.KeepAlive(this);
     }
     public virtual void Lock()
     {
         m_critSect.Enter();
-        System.GC.KeepAlive(this);
     }
     public virtual void UnLock()
     {
         m_critSect.Leave();
-        System.GC.KeepAlive(this);
     }
     /// <summary>
     /// Returns null when there are no readers. Otherwise it moves the cursor to 1 so getNextReader
@@ -93,11 +90,10 @@ class CSCardContext : System.IDisposable
         if (s_readers.Count > 0)
         {
             s_critSect.Enter();
-            reader = s_readers.ToArray()[0];
+            reader = s_readers[0];
             this.m_current_reader = 1;
             s_critSect.Leave();
         }
-        System.GC.KeepAlive(this);
         return reader;
     }
     /// <summary>
@@ -110,7 +106,7 @@ class CSCardContext : System.IDisposable
         int current = this.m_current_reader;
         if (s_readers.Count > current)
         {
-            reader = s_readers.ToArray()[current];
+            reader = s_readers[current];
             this.m_current_reader = (this.m_current_reader + 1);
         }
         return reader;
@@ -159,7 +155,6 @@ class CSCardContext : System.IDisposable
     {
         Dispose(true);
         System.GC.SuppressFinalize(this);
-        System.GC.KeepAlive(this);
     }
 }
 
@@ -177,7 +172,6 @@ class CSCardContextLocker : System.IDisposable
         {
             c.Lock();
         }
-        System.GC.KeepAlive(this);
     }
     void Unlock()
     {
@@ -186,7 +180,6 @@ class CSCardContextLocker : System.IDisposable
         {
             context.UnLock();
         }
-        System.GC.KeepAlive(this);
     }
     protected virtual void Dispose(bool disposing)
     {
@@ -199,6 +192,5 @@ class CSCardContextLocker : System.IDisposable
     {
         Dispose(true);
         System.GC.SuppressFinalize(this);
-        System.GC.KeepAlive(this);
     }
 }

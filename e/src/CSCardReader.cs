@@ -14,8 +14,6 @@ class CCriticalSection : System.IDisposable
         void* mutex = Module1.malloc(Module1.pthread_mutex_sizeof());
         m_mutex = mutex;
         Module1.pthread_mutex_init(mutex, 0L);
-        // KeepAlive keeps this object reachable until the native init has finished with its mutex.
-        System.GC.KeepAlive(this);
     }
     unsafe void DestroyMutex()
     {
@@ -33,7 +31,6 @@ class CCriticalSection : System.IDisposable
         {
             Module1.pthread_mutex_lock(mutex);
         }
-        System.GC.KeepAlive(this);
     }
     public unsafe void Leave()
     {
@@ -42,7 +39,6 @@ class CCriticalSection : System.IDisposable
         {
             Module1.pthread_mutex_unlock(mutex);
         }
-        System.GC.KeepAlive(this);
     }
     protected virtual void Dispose(bool disposing)
     {
@@ -55,7 +51,6 @@ class CCriticalSection : System.IDisposable
     {
         Dispose(true);
         System.GC.SuppressFinalize(this);
-        System.GC.KeepAlive(this);
     }
 }
 
@@ -112,7 +107,6 @@ class RAIINamedMutex : System.IDisposable
         NamedMutex namedMutex = new NamedMutex(name);
         m_namedMutex = namedMutex;
         namedMutex.Wait();
-        System.GC.KeepAlive(this);
     }
     void Release()
     {
@@ -124,7 +118,6 @@ class RAIINamedMutex : System.IDisposable
         {
             namedMutex.Dispose();
         }
-        System.GC.KeepAlive(this);
     }
     protected virtual void Dispose(bool disposing)
     {
@@ -137,7 +130,6 @@ class RAIINamedMutex : System.IDisposable
     {
         Dispose(true);
         System.GC.SuppressFinalize(this);
-        System.GC.KeepAlive(this);
     }
 }
 
@@ -182,7 +174,6 @@ abstract partial class CSCardReader : System.IDisposable
         {
             readerMutex.Wait();
         }
-        System.GC.KeepAlive(this);
     }
     public virtual void UnLockReader()
     {
@@ -191,7 +182,6 @@ abstract partial class CSCardReader : System.IDisposable
         {
             readerMutex.Signal();
         }
-        System.GC.KeepAlive(this);
     }
     public virtual System.String GetName()
     {
@@ -220,13 +210,11 @@ abstract partial class CSCardReader : System.IDisposable
     public virtual bool beginTransaction()
     {
         m_transactionNamedMutex.Wait();
-        System.GC.KeepAlive(this);
         return true;
     }
     public virtual bool endTransaction()
     {
         m_transactionNamedMutex.Signal();
-        System.GC.KeepAlive(this);
         return true;
     }
     /// <summary>
@@ -256,6 +244,5 @@ abstract partial class CSCardReader : System.IDisposable
     {
         Dispose(true);
         System.GC.SuppressFinalize(this);
-        System.GC.KeepAlive(this);
     }
 }

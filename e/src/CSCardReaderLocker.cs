@@ -14,7 +14,6 @@ class CSCardReaderLocker : System.IDisposable
         {
             r.LockReader();
         }
-        System.GC.KeepAlive(this);
     }
     void Unlock()
     {
@@ -23,7 +22,6 @@ class CSCardReaderLocker : System.IDisposable
         {
             reader.UnLockReader();
         }
-        System.GC.KeepAlive(this);
     }
     protected virtual void Dispose(bool disposing)
     {
@@ -36,6 +34,5 @@ class CSCardReaderLocker : System.IDisposable
     {
         Dispose(true);
         System.GC.SuppressFinalize(this);
-        System.GC.KeepAlive(this);
     }
 }

@@ -39,6 +39,5 @@ class CScardMemory : System.IDisposable
     {
         Dispose(true);
         System.GC.SuppressFinalize(this);
-        System.GC.KeepAlive(this);
     }
 }
