@@ -138,12 +138,12 @@ namespace SelriLio
         private tapdu_type_block_t GetType(byte[] tapdu)
         {
             if (GET_BITFIELD(tapdu[PCB], 0b10000000, 0b0) == 0) { return tapdu_type_block_t.I_BLOCK; }
-            else if (GET_BITFIELD(tapdu[PCB], BLOCK_TYPE_MASK, 0b0) == 0b10000000) { return tapdu_type_block_t.R_BLOCK; }
-            else if (GET_BITFIELD(tapdu[PCB], BLOCK_TYPE_MASK, 0b0) == 0b11000000) { return tapdu_type_block_t.S_BLOCK; }
+            else if (GET_BITFIELD(tapdu[PCB], BLOCK_TYPE_MASK, 0b0) == R_BLOCK_BASE) { return tapdu_type_block_t.R_BLOCK; }
+            else if (GET_BITFIELD(tapdu[PCB], BLOCK_TYPE_MASK, 0b0) == S_BLOCK_BASE) { return tapdu_type_block_t.S_BLOCK; }
             else { return tapdu_type_block_t.UNDEFINED_BLOCK; }
         }
-        private static byte GetNR(byte[] tapdu) { return GET_NR((byte)GetPCB(tapdu)); }
-        private static byte GetError(byte[] tapdu) { return GET_ERROR((byte)GetPCB(tapdu)); }
+        private static byte GetNR(byte[] tapdu) { return GET_NR(GetPCB(tapdu)); }
+        private static byte GetError(byte[] tapdu) { return GET_ERROR(GetPCB(tapdu)); }
 
         //# --------------------CHECKSUM FUNCTIONS --------------------
 
@@ -194,7 +194,7 @@ namespace SelriLio
         private static s_reqres_t GetReqRes(byte[] tapdu)
         {
 
-            if (GET_REQRES((byte)GetPCB(tapdu)) != 0)
+            if (GET_REQRES(GetPCB(tapdu)) != 0)
             {
                 return s_reqres_t.S_RESPONSE;
             }
@@ -202,7 +202,7 @@ namespace SelriLio
             return s_reqres_t.S_REQUEST;
         }
 
-        private static s_control_t GetControl(byte[] tapdu) { return (s_control_t)GET_CONTROL((byte)GetPCB(tapdu)); }
+        private static s_control_t GetControl(byte[] tapdu) { return (s_control_t)GET_CONTROL(GetPCB(tapdu)); }
 
         //Building the S block
         private byte[] S_block(byte[] tapdu_out, byte dad, byte sad, s_reqres_t reqres, s_control_t control, byte opt_data)
@@ -231,9 +231,9 @@ namespace SelriLio
         }
 
         // NS => SEQUENCE NUMBER
-        private static byte GetNS(byte[] tapdu) { return GET_NS((byte)GetPCB(tapdu)); }
+        private static byte GetNS(byte[] tapdu) { return GET_NS(GetPCB(tapdu)); }
 
-        private static byte GetMore(byte[] tapdu) { return GET_MORE((byte)GetPCB(tapdu)); }
+        private static byte GetMore(byte[] tapdu) { return GET_MORE(GetPCB(tapdu)); }
 
         //# --------------------TYPE OF BLOCK FUNCTIONS --------------------
 
@@ -285,7 +285,6 @@ namespace SelriLio
             tx_sequence = 0;
             response_length = 0;
 
-            // Additional: State
             rx_sequence = 0;
 
             // Max information field's length: 92. The standard is 5 to 254 bytes.
@@ -498,7 +497,7 @@ namespace SelriLio
                 Logger.Log("Error. Control: " + control);
 
                 // Resynch
-                if ((byte)control == (byte)s_control_t.S_RESYNCH)
+                if (control == s_control_t.S_RESYNCH)
                 {
                     state = tapdu_send_state_t.SEND_S_RESYNCH;
                 }
@@ -723,7 +722,7 @@ namespace SelriLio
             tx_buff[LEN] = (byte)length;
 
             // Copy the data of the APDU inside the TAPDU
-            Array.Copy(apdu, (int)NAD, tx_buff, (int)INF, length);
+            Array.Copy(apdu, 0, tx_buff, INF, length);
 
             // Calculate the LRC and adjusts the value
             ushort total_length = (ushort)(PROLOGUE_LEN + tx_buff[LEN]);
