@@ -44,7 +44,7 @@ namespace DalteRo
             {
                 return _function_table[operation](argument);
             }
-            return 1;
+            return (int)BLEOpRetTypes.OPERATION_NOT_RECOGNIZED;
         }
 
         /// <summary>
@@ -63,7 +63,7 @@ namespace DalteRo
                 // number returns 1.
                 if(arguments[0]== "list_scan")
                 {
-                    return int.TryParse(arguments[1], out int wait_sec) ? list_scan_batch(wait_sec) : 1;
+                    return int.TryParse(arguments[1], out int wait_sec) ? list_scan_batch(wait_sec) : (int)BLEOpRetTypes.OPERATION_NOT_RECOGNIZED;
                 }
                 if (arguments[0] == "list_paired")
                 {
@@ -75,7 +75,7 @@ namespace DalteRo
             {
                 return pair_batch(arguments[1], arguments[2], timeout);
             }
-            return 1;
+            return (int)BLEOpRetTypes.OPERATION_NOT_RECOGNIZED;
         }
 
         /// <summary>
@@ -105,7 +105,7 @@ namespace DalteRo
                 // runs until the device appears.
                 if(timeout==0 && !_wrapper.isDeviceInPairing(device))
                 {
-                    return 3;
+                    return (int)BLEOpRetTypes.TIMEOUT_ERR;
                 }
                 if (_wrapper.isDeviceInPairing(device))
                 {
@@ -175,13 +175,13 @@ namespace DalteRo
                 _wrapper.startScanner();
                 if(!_wrapper.isScannerStarted())
                 {
-                    return 4;
+                    return (int)BLEOpRetTypes.BLE_SCANNER_NOT_STARTED;
                 }
                 return 0;
             }
             catch(Exception)
             {
-                return 4;
+                return (int)BLEOpRetTypes.BLE_SCANNER_NOT_STARTED;
             }
         }
 
