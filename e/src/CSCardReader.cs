@@ -11,9 +11,8 @@ class CCriticalSection : System.IDisposable
     {
         // The storage is sized by pthread_mutex_sizeof, so DestroyMutex must release it with free,
         // not with a managed call.
-        void* mutex = Module1.malloc(Module1.pthread_mutex_sizeof());
-        m_mutex = mutex;
-        Module1.pthread_mutex_init(mutex, 0L);
+        m_mutex = Module1.malloc(Module1.pthread_mutex_sizeof());
+        Module1.pthread_mutex_init(m_mutex, 0L);
     }
     unsafe void DestroyMutex()
     {
@@ -104,9 +103,8 @@ class RAIINamedMutex : System.IDisposable
     NamedMutex m_namedMutex;
     public unsafe RAIINamedMutex(System.SByte* name)
     {
-        NamedMutex namedMutex = new NamedMutex(name);
-        m_namedMutex = namedMutex;
-        namedMutex.Wait();
+        m_namedMutex = new NamedMutex(name);
+        m_namedMutex.Wait();
     }
     void Release()
     {
